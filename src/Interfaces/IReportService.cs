@@ -1,0 +1,4 @@
+namespace Reporting.Interfaces;
+public interface IReportService {
+    void Warmup();
+}
