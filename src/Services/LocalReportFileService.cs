@@ -58,6 +58,9 @@ public class LocalReportFileService : IReportFileService
         var rootFull = Path.GetFullPath(_reportDirectory);
         if (!combined.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Resolved path escapes the report root.");
+        var directory = Path.GetDirectoryName(combined);
+        if (!File.Exists(combined) && Directory.Exists(directory))
+            combined = Directory.GetFiles(directory, Path.GetFileName(combined), new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).FirstOrDefault() ?? combined;
         return combined;
     }
 

@@ -144,4 +144,18 @@ public class LocalReportFileServiceTests : IDisposable
         await Assert.ThrowsAsync<Exception>(() => _service.RenameAsync("documents/missing.frx", "other"));
         await Assert.ThrowsAsync<Exception>(() => _service.DuplicateAsync("documents/missing.frx", "other"));
     }
+
+    [Fact]
+    public async Task ReportsNamedWithCapitalLettersAreFoundRenamedAndDeleted()
+    {
+        var report = await SaveAsync("documents", "Guia Remessa", "<Report/>");
+        Assert.Equal("documents/guia remessa.frx", report.Id);
+        Assert.Equal("Guia Remessa", report.Name);
+        var found = await _service.FindByIdAsync(report.Id, true);
+        Assert.Equal("<Report/>", Encoding.UTF8.GetString(found!.Content!));
+        var renamed = await _service.RenameAsync(report.Id, "Guia Transporte");
+        Assert.True(File.Exists(ReportPath("documents", "Guia Transporte.frx")));
+        Assert.True(await _service.DeleteAsync(renamed));
+        Assert.False(File.Exists(ReportPath("documents", "Guia Transporte.frx")));
+    }
 }
