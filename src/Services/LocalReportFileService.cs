@@ -366,7 +366,7 @@ public class LocalReportFileService : IReportFileService
             await DeleteAsync(recordToDelete);
         }
         foreach (var recordToAdd in recordsToAdd) {
-            await AddAsync(recordToAdd);
+            await SyncAsync(recordToAdd);
         }
         foreach (var recordToUpdate in recordsToUpdate) {
             await UpdateAsync(recordToUpdate);

@@ -136,6 +136,21 @@ public class LocalReportFileServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task SyncAllAddsUpdatesAndDeletes()
+    {
+        await SaveAsync("documents", "fatura", "old");
+        await SaveAsync("documents", "old", "gone");
+        var time = new DateTime(2025, 1, 2, 0, 0, 0, DateTimeKind.Utc);
+        await _service.SyncAllAsync([
+            new ReportFile { Id = "documents/fatura.frx", Name = "fatura", ReportTypeId = "documents", Content = Encoding.UTF8.GetBytes("new"), LastModified = time },
+            new ReportFile { Id = "palletlabels/palete.frx", Name = "palete", ReportTypeId = "palletlabels", Content = Encoding.UTF8.GetBytes("added"), LastModified = time },
+        ]);
+        Assert.Equal("new", File.ReadAllText(ReportPath("documents", "fatura.frx")));
+        Assert.Equal("added", File.ReadAllText(ReportPath("palletlabels", "palete.frx")));
+        Assert.False(File.Exists(ReportPath("documents", "old.frx")));
+    }
+
+    [Fact]
     public async Task RefusesBadIdsMissingContentAndMissingReports()
     {
         await Assert.ThrowsAsync<ArgumentException>(() => _service.FindByIdAsync(" "));
