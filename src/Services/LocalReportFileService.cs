@@ -90,7 +90,7 @@ public class LocalReportFileService : IReportFileService
     {
         var fullPath = IdToFullPath(id);
         if (!File.Exists(fullPath)) return null;
-        var typeId = GetTypeIdFromId(id);
+        var typeId = GetTypeIdFromId(NormalizeId(id));
         if (string.IsNullOrWhiteSpace(typeId)) return null;
         var report = CreateReportFromPath(fullPath, typeId);
         if (includeContent)
@@ -182,6 +182,8 @@ public class LocalReportFileService : IReportFileService
 
     public async Task<ReportFile> AddAsync(ReportFile reportFile)
     {
+        if (Path.GetFileName(reportFile.Name) != reportFile.Name)
+            throw new ArgumentException("Invalid report name", nameof(reportFile.Name));
         var filePath = Path.Combine(Path.Combine(_reportDirectory, reportFile.ReportTypeId), $"{reportFile.Name}.{_reportExtension}");
         var normalized = NormalizeId(Path.GetRelativePath(_reportDirectory, filePath));
         CreateEmptyFile(filePath);
@@ -252,6 +254,8 @@ public class LocalReportFileService : IReportFileService
         }
 
         var newFileName = $"{reportName}.{_reportExtension}";
+        if (Path.GetFileName(newFileName) != newFileName)
+            throw new ArgumentException("Invalid report name", nameof(reportName));
         var newFilePath = Path.Combine(directory, newFileName);
         try
         {
@@ -290,6 +294,8 @@ public class LocalReportFileService : IReportFileService
         }
 
         var newFileName = $"{reportName}.{_reportExtension}";
+        if (Path.GetFileName(newFileName) != newFileName)
+            throw new ArgumentException("Invalid report name", nameof(reportName));
         var newFilePath = Path.Combine(directory, newFileName);
         try
         {
@@ -337,7 +343,7 @@ public class LocalReportFileService : IReportFileService
             Directory.CreateDirectory(directory);
         }
         await File.WriteAllBytesAsync(filePath, reportFile.Content);
-        File.SetLastWriteTime(filePath, reportFile.LastModified);
+        File.SetLastWriteTimeUtc(filePath, reportFile.LastModified);
         var creationTime = File.GetCreationTimeUtc(filePath);
         if (creationTime > reportFile.LastModified)
         {
@@ -369,7 +375,7 @@ public class LocalReportFileService : IReportFileService
             await SyncAsync(recordToAdd);
         }
         foreach (var recordToUpdate in recordsToUpdate) {
-            await UpdateAsync(recordToUpdate);
+            await SyncAsync(recordToUpdate);
         }
         return currentRecords;
     }

@@ -56,6 +56,8 @@ public class LocalReportFileServiceTests : IDisposable
         Assert.Equal("documents", report.ReportTypeId);
         Assert.Equal(0, report.Size);
         Assert.True(File.Exists(ReportPath("documents", "invoice.frx")));
+        await Assert.ThrowsAsync<ArgumentException>(() => _service.AddAsync(new ReportFile { Name = "2025/invoice", ReportTypeId = "documents" }));
+        Assert.False(Directory.Exists(ReportPath("documents", "2025")));
     }
 
     [Fact]
@@ -67,6 +69,7 @@ public class LocalReportFileServiceTests : IDisposable
         Assert.Equal("<Report/>", Encoding.UTF8.GetString(withContent!.Content!));
         var withoutContent = await _service.FindByIdAsync("documents/invoice.frx");
         Assert.Null(withoutContent!.Content);
+        Assert.Equal("documents", (await _service.FindByIdAsync("documents\\invoice.frx"))!.ReportTypeId);
         Assert.Null(await _service.FindByIdAsync("documents/missing.frx"));
     }
 
@@ -104,6 +107,8 @@ public class LocalReportFileServiceTests : IDisposable
         Assert.Equal("documents/receipt.frx", renamed.Id);
         Assert.False(File.Exists(ReportPath("documents", "invoice.frx")));
         Assert.True(File.Exists(ReportPath("documents", "receipt.frx")));
+        await Assert.ThrowsAsync<ArgumentException>(() => _service.RenameAsync("documents/receipt.frx", "2025/receipt"));
+        Assert.True(File.Exists(ReportPath("documents", "receipt.frx")));
     }
 
     [Fact]
@@ -114,6 +119,7 @@ public class LocalReportFileServiceTests : IDisposable
         Assert.Equal("documents/invoice copy.frx", copy.Id);
         Assert.Equal("<Report/>", File.ReadAllText(ReportPath("documents", "invoice copy.frx")));
         await Assert.ThrowsAsync<Exception>(() => _service.DuplicateAsync("documents/invoice.frx", "invoice copy"));
+        await Assert.ThrowsAsync<ArgumentException>(() => _service.DuplicateAsync("documents/invoice.frx", "2025/invoice"));
     }
 
     [Fact]
@@ -146,6 +152,7 @@ public class LocalReportFileServiceTests : IDisposable
             new ReportFile { Id = "palletlabels/palete.frx", Name = "palete", ReportTypeId = "palletlabels", Content = Encoding.UTF8.GetBytes("added"), LastModified = time },
         ]);
         Assert.Equal("new", File.ReadAllText(ReportPath("documents", "fatura.frx")));
+        Assert.Equal(time, File.GetLastWriteTimeUtc(ReportPath("documents", "fatura.frx")));
         Assert.Equal("added", File.ReadAllText(ReportPath("palletlabels", "palete.frx")));
         Assert.False(File.Exists(ReportPath("documents", "old.frx")));
     }
