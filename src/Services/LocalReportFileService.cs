@@ -149,7 +149,7 @@ public class LocalReportFileService : IReportFileService
         var dir = Path.Combine(_reportDirectory, typeId);
         if (!Directory.Exists(dir)) return [];
         var result = new List<ReportFile>();
-        // IO操作部分使用同步方式，但包含异步语义
+        // the file system calls are synchronous inside this async method
         try
         {
             var elements = Directory.GetFiles(dir, $"*.{_reportExtension}")
@@ -206,15 +206,15 @@ public class LocalReportFileService : IReportFileService
                 Directory.CreateDirectory(directory);
             }
 
-            // 创建0字节文件，覆盖已存在的文件
+            // create a 0-byte file, overwriting an existing one
             using (FileStream fs = File.Create(filePath))
             {
-                // 空文件，不写入任何内容
+                // empty file: nothing is written
             }
         }
         catch (Exception ex)
         {
-            // 忽略错误，继续执行
+            // ignore the error and go on
             Console.WriteLine("Error creating file: " + ex.Message);
         }
     }
