@@ -46,9 +46,7 @@ public class LocalReportFileService : IReportFileService
         if (Path.IsPathRooted(normalized))
             throw new ArgumentException("Id must be relative", nameof(id));
 
-        normalized = normalized.ToLowerInvariant();
-
-        return normalized;
+        return normalized.ToLowerInvariant();
     }
 
     private string IdToFullPath(string id)
@@ -68,7 +66,7 @@ public class LocalReportFileService : IReportFileService
     {
         var id = Path.GetRelativePath(_reportDirectory, filePath);
         var normalized = NormalizeId(id);
-        var report = new ReportFile
+        return new ReportFile
         {
             Id = normalized,
             Name = Path.GetFileNameWithoutExtension(filePath),
@@ -76,7 +74,6 @@ public class LocalReportFileService : IReportFileService
             LastModified = File.GetLastWriteTimeUtc(filePath),
             Size = new FileInfo(filePath).Length,
         };
-        return report;
     }
 
     private string GetTypeIdFromId(string id)
@@ -184,7 +181,7 @@ public class LocalReportFileService : IReportFileService
     {
         if (Path.GetFileName(reportFile.Name) != reportFile.Name)
             throw new ArgumentException("Invalid report name", nameof(reportFile.Name));
-        var filePath = Path.Combine(Path.Combine(_reportDirectory, reportFile.ReportTypeId), $"{reportFile.Name}.{_reportExtension}");
+        var filePath = Path.Combine(_reportDirectory, reportFile.ReportTypeId, $"{reportFile.Name}.{_reportExtension}");
         var normalized = NormalizeId(Path.GetRelativePath(_reportDirectory, filePath));
         CreateEmptyFile(filePath);
         return (await FindByIdAsync(normalized))!;
@@ -273,7 +270,7 @@ public class LocalReportFileService : IReportFileService
         var newReportId = Path.Combine(GetTypeIdFromId(reportFile.Id), newFileName).Replace('\\', '/');
         var newReportFile = await FindByIdAsync(newReportId);
         if (newReportFile == null)
-            throw new Exception($"Relatorio nao criado");
+            throw new Exception("Relatorio nao criado");
         return newReportFile;
     }
 
@@ -309,7 +306,7 @@ public class LocalReportFileService : IReportFileService
         var newReportId = Path.Combine(GetTypeIdFromId(reportFile.Id), newFileName).Replace('\\', '/');
         var newReportFile = await FindByIdAsync(newReportId);
         if (newReportFile == null)
-            throw new Exception($"Relatorio nao renomeado");
+            throw new Exception("Relatorio nao renomeado");
         return newReportFile;
     }
 

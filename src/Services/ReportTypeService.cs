@@ -9,8 +9,7 @@ public class ReportTypeService
 {
     public Task<List<ReportType>> GetAllAsync()
     {
-        var itemList = GetAll();
-        return Task.FromResult(itemList);
+        return Task.FromResult(GetAll());
     }
 
     public List<ReportType> GetAll()
